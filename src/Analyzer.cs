@@ -167,7 +167,7 @@ namespace NavPrmAnalyzerTrial
                                 ModReadSibling.InnerText = "1";
                             }
 
-                            if (Data.IndexOf("Form") == 1 & childNode.Name == "Modify") {childNode.InnerText = "1";}
+                            if (Data.IndexOf("Form") == 0 & childNode.Name == "Modify") {childNode.InnerText = "1";}
                             break;
 
                         case "MODIFYALL":
@@ -178,7 +178,7 @@ namespace NavPrmAnalyzerTrial
                                 ModReadSibling.InnerText = "1";
                             }
 
-                            if (Data.IndexOf("Form") == 1 & childNode.Name == "Modify") {childNode.InnerText = "1";}
+                            if (Data.IndexOf("Form") == 0 & childNode.Name == "Modify") {childNode.InnerText = "1";}
                             break;
 
                         case "DELETEALL":
