@@ -153,8 +153,8 @@ namespace NavPrmAnalyzerTrial
                             {
                                 childNode.InnerText = "2"; 
                                 // With the fixed order, the node before Insert is Read.
-                                XmlNode InstModifySibling = childNode.PreviousSibling;
-                                InstModifySibling.InnerText = "1";
+                                XmlNode InsReadSibling = childNode.PreviousSibling;
+                                InsReadSibling.InnerText = "1";
                             }
                             break;
 
@@ -187,9 +187,9 @@ namespace NavPrmAnalyzerTrial
                                 childNode.InnerText = "2";
                                 // The node before Delete is Modify, and two steps back from Modify
                                 // is Read.
-                                XmlNode delExecSibling = childNode.PreviousSibling;
-                                XmlNode delReadSibling = delExecSibling.PreviousSibling.PreviousSibling;
-                                delExecSibling.InnerText = "1";
+                                XmlNode delModifySibling = childNode.PreviousSibling;
+                                XmlNode delReadSibling = delModifySibling.PreviousSibling.PreviousSibling;
+                                delModifySibling.InnerText = "1";
                                 delReadSibling.InnerText = "1";
                             }
                             break;
@@ -200,10 +200,10 @@ namespace NavPrmAnalyzerTrial
                                 childNode.InnerText = "1";
                                 // Here the nodes changed are Modify and Insert, the two nodes
                                 // before Delete.
-                                XmlNode delExecSibling = childNode.PreviousSibling;
-                                XmlNode delReadSibling = delExecSibling.PreviousSibling;
-                                delExecSibling.InnerText = "1";
-                                delReadSibling.InnerText = "1";
+                                XmlNode delModifySibling = childNode.PreviousSibling;
+                                XmlNode delInsertSibling = delModifySibling.PreviousSibling;
+                                delModifySibling.InnerText = "1";
+                                delInsertSibling.InnerText = "1";
                             }
                             break;
 
@@ -212,16 +212,16 @@ namespace NavPrmAnalyzerTrial
                             {
                                 childNode.InnerText = "1";
                                 // The node before Insert is Read.
-                                XmlNode delExecSibling = childNode.PreviousSibling;
-                                delExecSibling.InnerText = "1";
+                                XmlNode lockReadSibling = childNode.PreviousSibling;
+                                lockReadSibling.InnerText = "1";
                             }
 
                             if (Data.IndexOf("Table") == 0 & childNode.Name == "Modify")
                             {
                                 childNode.InnerText = "1";
                                 // Two steps back from Modify is Read.
-                                XmlNode delExecSibling = childNode.PreviousSibling.PreviousSibling;
-                                delExecSibling.InnerText = "1";
+                                XmlNode lockReadSibling = childNode.PreviousSibling.PreviousSibling;
+                                lockReadSibling.InnerText = "1";
                             }
                             break;
                     }
