@@ -126,13 +126,13 @@ namespace NavPrmAnalyzerTrial
             DataString = DataString.Replace("%1", ObjectID);
 
             // If no Rec has this ID, SelectSingleNode returns null and the loop below throws.
-            XmlNode rootNode = Logger.SelectSingleNode(FindString);
+            XmlNode recNode = Logger.SelectSingleNode(FindString);
 
             // This flag limits processing to the children from Read through Execute, so ID and
             // Type are never changed.
             bool read = false;
 
-            foreach (XmlNode childNode in rootNode.ChildNodes)
+            foreach (XmlNode childNode in recNode.ChildNodes)
             {	
                 if (childNode.Name == "Read"){read = true;}
 
